@@ -34,7 +34,7 @@ public class PlatformClient
     /// 命中 userName+userPWD 返回 msg="suc" 与 userID/schoolID/userXM/school/schoolCount；否则 msg="err"。
     /// 注意该接口返回的是 msg（非 result）。
     /// </summary>
-    public async Task<LoginResult> LoginAsync(string userName, string userPWD, CancellationToken ct)
+    public async Task<LoginResult> LoginAsync(string userName, string userPWD, CancellationToken ct = default)
     {
         if (string.IsNullOrWhiteSpace(_s.PlatformBaseUrl))
             throw new InvalidOperationException("未配置站点地址。");
@@ -93,7 +93,7 @@ public class PlatformClient
     }
 
     /// <summary>① 同步某用户可见学校列表（SchoolList）。</summary>
-    public async Task<List<SchoolItem>> SchoolListAsync(CancellationToken ct)
+    public async Task<List<SchoolItem>> SchoolListAsync(CancellationToken ct = default)
     {
         var d = new Dictionary<string, string>
         {
@@ -116,7 +116,7 @@ public class PlatformClient
     }
 
     /// <summary>② 同步某学校的课例列表（CorpusList）。关联学校默认取当前选中学校。</summary>
-    public async Task<List<CorpusItem>> CorpusListAsync(string schoolId, CancellationToken ct)
+    public async Task<List<CorpusItem>> CorpusListAsync(string schoolId, CancellationToken ct = default)
     {
         var d = new Dictionary<string, string>
         {
@@ -198,7 +198,7 @@ public class PlatformClient
     }
 
     /// <summary>③ 课例字典数据（学段/年级/教师）。</summary>
-    public async Task<DictBaseData> DictBaseAsync(string schoolId, CancellationToken ct)
+    public async Task<DictBaseData> DictBaseAsync(string schoolId, CancellationToken ct = default)
     {
         var d = new Dictionary<string, string>
         {
@@ -227,7 +227,7 @@ public class PlatformClient
     }
 
     /// <summary>学科联动（DictSubject）。</summary>
-    public async Task<List<DictItem>> DictSubjectAsync(string schoolId, int xdId, CancellationToken ct)
+    public async Task<List<DictItem>> DictSubjectAsync(string schoolId, int xdId, CancellationToken ct = default)
     {
         var d = new Dictionary<string, string>
         {
@@ -264,17 +264,17 @@ public class PlatformClient
             }
         return list;
     }
-    public Task<List<DictItem>> DictJcVerAsync(int xdId, int kmId, CancellationToken ct) =>
+    public Task<List<DictItem>> DictJcVerAsync(int xdId, int kmId, CancellationToken ct = default) =>
         DictRowsAsync("DictJcVer", new() { ["xdID"] = xdId.ToString(), ["kmID"] = kmId.ToString() }, ct);
-    public Task<List<DictItem>> DictBookAsync(int xdId, int kmId, int jcId, CancellationToken ct) =>
+    public Task<List<DictItem>> DictBookAsync(int xdId, int kmId, int jcId, CancellationToken ct = default) =>
         DictRowsAsync("DictBook", new() { ["xdID"] = xdId.ToString(), ["kmID"] = kmId.ToString(), ["jcID"] = jcId.ToString() }, ct);
-    public Task<List<DictItem>> DictUnitAsync(int xdId, int kmId, int jcId, int bookId, CancellationToken ct) =>
+    public Task<List<DictItem>> DictUnitAsync(int xdId, int kmId, int jcId, int bookId, CancellationToken ct = default) =>
         DictRowsAsync("DictUnit", new() { ["xdID"] = xdId.ToString(), ["kmID"] = kmId.ToString(), ["jcID"] = jcId.ToString(), ["bookID"] = bookId.ToString() }, ct);
-    public Task<List<DictItem>> DictSectionAsync(int unitId, CancellationToken ct) =>
+    public Task<List<DictItem>> DictSectionAsync(int unitId, CancellationToken ct = default) =>
         DictRowsAsync("DictSection", new() { ["unitID"] = unitId.ToString() }, ct);
 
     /// <summary>手动创建课例（CorpusSave create）。返回新课例 id。</summary>
-    public async Task<int> CreateCorpusAsync(string schoolId, CorpusDraft dft, CancellationToken ct)
+    public async Task<int> CreateCorpusAsync(string schoolId, CorpusDraft dft, CancellationToken ct = default)
     {
         if (dft == null || string.IsNullOrWhiteSpace(dft.CorpusName))
             throw new InvalidOperationException("请填写课例名称。");
@@ -320,7 +320,7 @@ public class PlatformClient
     /// 将转录文本回写课例（CorpusSave）。只更新 rawText，
     /// 其余字段从服务端现有记录读取后原样回传（接口是全量覆盖，必须保持其它字段不丢失）。
     /// </summary>
-    public async Task PushTranscriptAsync(int id, string rawText, string expectedSchoolId, CancellationToken ct)
+    public async Task PushTranscriptAsync(int id, string rawText, string expectedSchoolId, CancellationToken ct = default)
     {
         if (id <= 0)
             throw new InvalidOperationException("请选择要写入的课例。");
