@@ -302,13 +302,13 @@ public class PlatformClient
     }
 
     /// <summary>读取单个课例的完整字段（CorpusGet）。</summary>
-    public async Task<JsonElement> CorpusGetAsync(int id, CancellationToken ct)
+    public async Task<JsonElement> CorpusGetAsync(int id, CancellationToken ct, string? schoolId = null)
     {
         var d = new Dictionary<string, string>
         {
             ["func"] = "CorpusGet",
             ["id"] = id.ToString(),
-            ["schoolID"] = _s.PlatformSchoolID,
+            ["schoolID"] = string.IsNullOrWhiteSpace(schoolId) ? _s.PlatformSchoolID : schoolId,
         };
         var e = await PostAsync(d, ct, true);
         if (e.TryGetProperty("data", out var data) && data.ValueKind == JsonValueKind.Object)
@@ -327,7 +327,7 @@ public class PlatformClient
         if (string.IsNullOrWhiteSpace(rawText))
             throw new InvalidOperationException("没有可推送的转录内容。");
 
-        var cur = await CorpusGetAsync(id, ct);
+        var cur = await CorpusGetAsync(id, ct, expectedSchoolId);
 
         // 防误推保护：课例的 schoolID 不等于当前选中学校 → 拒绝（与 CorpusSave 服务端隔离一致）
         string curSchool = GetStr(cur, "schoolID");
@@ -344,7 +344,7 @@ public class PlatformClient
             ["func"] = "CorpusSave",
             ["id"] = id.ToString(),
             // schoolID 强制使用当前选中学校，确保课例落在正确的 course_corpus_xxx 表
-            ["schoolID"] = _s.PlatformSchoolID,
+            ["schoolID"] = string.IsNullOrWhiteSpace(expectedSchoolId) ? _s.PlatformSchoolID : expectedSchoolId,
             ["userID"] = _s.PlatformUserID,
             ["corpusName"] = GetStr(cur, "corpusName"),
             ["subject"] = GetStr(cur, "subject"),
