@@ -25,6 +25,7 @@ public static class StubServer
         StubState state = new StubState(Path.Combine(AppContext.BaseDirectory, "seed.json"));
         app.UseWebSockets();
         PlatformStub.Map(app, state);
+        SpeechStub.Map(app, state);
         return app;
     }
 }

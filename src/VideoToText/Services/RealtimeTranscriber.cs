@@ -15,7 +15,7 @@ namespace VideoToText.Services;
 /// </summary>
 public sealed class RealtimeTranscriber
 {
-    private const string Endpoint = "wss://nls-gateway-cn-shanghai.aliyuncs.com/ws/v1";
+    private static readonly string Endpoint = Environment.GetEnvironmentVariable("NLS_WS_URL") ?? "wss://nls-gateway-cn-shanghai.aliyuncs.com/ws/v1";
 
     public event Action<long, string>? OnSentence;   // beginMs, text（SentenceEnd）
     public event Action<double>? OnProgress;         // 0~100

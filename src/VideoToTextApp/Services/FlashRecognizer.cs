@@ -16,7 +16,7 @@ namespace VideoToText.Services;
 /// </summary>
 public static class FlashRecognizer
 {
-    private const string Endpoint = "https://nls-gateway-cn-shanghai.aliyuncs.com/stream/v1/FlashRecognizer";
+    private static readonly string Endpoint = Environment.GetEnvironmentVariable("NLS_FLASH_URL") ?? "https://nls-gateway-cn-shanghai.aliyuncs.com/stream/v1/FlashRecognizer";
 
     /// <summary>切片阈值（官方上限约 100MB，取 90MB 提前切）</summary>
     private const long MaxPartBytes = 90 * 1024 * 1024;

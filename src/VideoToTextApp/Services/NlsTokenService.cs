@@ -16,7 +16,7 @@ namespace VideoToText.Services;
 /// </summary>
 public static class NlsTokenService
 {
-    private const string MetaEndpoint = "https://nls-meta.cn-shanghai.aliyuncs.com/";
+    private static readonly string MetaEndpoint = Environment.GetEnvironmentVariable("NLS_META_URL") ?? "https://nls-meta.cn-shanghai.aliyuncs.com/";
 
     /// <summary>
     /// 获取可用 Token：优先手工 Token → 缓存未过期 Token → 用密钥向 META 申请。
