@@ -121,13 +121,16 @@ public static class SpeechStub
                 JsonElement header = doc.RootElement.GetProperty("header");
                 taskId = header.TryGetProperty("task_id", out JsonElement t) ? t.GetString() ?? "" : "";
                 string name = header.GetProperty("name").GetString() ?? "";
-                if (name == "StartTranscription" && !s.IsAppKey(header.TryGetProperty("appkey", out JsonElement k) ? k.GetString() : null))
+                if (name == "StartTranscription")
                 {
-                    await SendAsync(ws, "TaskFailed", taskId, null, 40270002, "APPKEY_NOT_EXIST：AppKey 不存在");
-                    await ws.CloseOutputAsync(WebSocketCloseStatus.PolicyViolation, "task failed", CancellationToken.None);
-                    return;
+                    if (!s.IsAppKey(header.TryGetProperty("appkey", out JsonElement k) ? k.GetString() : null))
+                    {
+                        await SendAsync(ws, "TaskFailed", taskId, null, 40270002, "APPKEY_NOT_EXIST：AppKey 不存在");
+                        await ws.CloseOutputAsync(WebSocketCloseStatus.PolicyViolation, "task failed", CancellationToken.None);
+                        return;
+                    }
+                    await SendAsync(ws, "TranscriptionStarted", taskId, new { session_id = taskId });
                 }
-                if (name == "StartTranscription") await SendAsync(ws, "TranscriptionStarted", taskId, new { session_id = taskId });
                 stop = name == "StopTranscription";
                 if (stop) ended = seg.Finish();
             }
