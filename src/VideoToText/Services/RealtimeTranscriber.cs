@@ -91,6 +91,7 @@ public sealed class RealtimeTranscriber
 
             // 等结果收齐（TranscriptionCompleted）或连接结束/超时
             var done = await Task.WhenAny(completed.Task, recvTask, Task.Delay(TimeSpan.FromSeconds(60), ct));
+            ct.ThrowIfCancellationRequested(); // 用户已停止：报取消，不当作超时或成功
             if (done == completed.Task)
             {
                 await completed.Task;
