@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.WebSockets;
@@ -45,6 +46,9 @@ public static class SpeechStub
         string expected = Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes("GET&%2F&" + Uri.EscapeDataString(canonical))));
         if (expected != q["Signature"].ToString())
             return Results.Json(new { Code = "SignatureDoesNotMatch", Message = "签名不匹配，请检查 AccessKeySecret" }, Pascal, statusCode: 400);
+        if (!DateTime.TryParseExact(q["Timestamp"], "yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture,
+                DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out DateTime ts) || Math.Abs((DateTime.UtcNow - ts).TotalMinutes) > 15)
+            return Results.Json(new { Code = "InvalidTimeStamp.Expired", Message = "Timestamp 不是 15 分钟内的 UTC 时间" }, Pascal, statusCode: 400);
         (string id, long expire) = s.IssueToken();
         return Results.Json(new { Token = new { Id = id, ExpireTime = expire, UserId = q["AccessKeyId"].ToString() } }, Pascal);
     }

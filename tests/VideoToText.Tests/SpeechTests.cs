@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -68,13 +69,27 @@ public class SpeechTests
             Assert.StartsWith("AI 分析失败（40270002）", ex.Message);
         }
         finally { File.Delete(wav); }
+
+        // 音段直到结尾：最后一句在 StopTranscription 之后才到，这时按「停止」应报取消，而不是超时或成功
+        wav = TestAudio.WriteWav(1, (0.5, 0.5));
+        try
+        {
+            using CancellationTokenSource cts = new CancellationTokenSource();
+            RealtimeTranscriber rt = new RealtimeTranscriber();
+            rt.OnSentence += (_, _) => cts.Cancel();
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => rt.RunAsync(token, appKey, wav, 2, cts.Token));
+        }
+        finally { File.Delete(wav); }
     }
 
     [Fact]
     public async Task CreateToken_SignedWithSecret_TokenAcceptedByRecognizer_WrongSecretRefused()
     {
         await Stub.Shared;
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");   // 佛历：Timestamp 仍须按公历 UTC 时间发送
         var (token, expire) = await NlsTokenService.CreateTokenAsync(Stub.Http, "LTAIstubKey01", "stubSecret01", CancellationToken.None);
+        CultureInfo.CurrentCulture = culture;
         Assert.True(expire > DateTimeOffset.UtcNow.ToUnixTimeSeconds());
         string wav = TestAudio.WriteWav(2, (0.5, 0.5));
         try { Assert.Equal(500, (await FlashRecognizer.RecognizeAsync(Stub.Http, token, "stubAppKey01", wav, null, CancellationToken.None)).Single().BeginMs); }
