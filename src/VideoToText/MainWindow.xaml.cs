@@ -603,8 +603,12 @@ public partial class MainWindow : Window
             ? Path.GetFileNameWithoutExtension(ft.FilePath) : "分析文本") + "_转录稿.txt";
         var dlg = new SaveFileDialog { Filter = "文本文件|*.txt", FileName = defaultName };
         if (dlg.ShowDialog(this) != true) return;
-        File.WriteAllText(dlg.FileName, TxtResult.Text, new UTF8Encoding(true));
-        SetStatus("已保存：" + dlg.FileName);
+        try
+        {
+            File.WriteAllText(dlg.FileName, TxtResult.Text, new UTF8Encoding(true));
+            SetStatus("已保存：" + dlg.FileName);
+        }
+        catch (Exception ex) { SetStatus("保存失败：" + ex.Message); }
     }
 
     // ===== 语料库（课例选择 / 导入 / 新建课例） =====
@@ -812,9 +816,8 @@ public partial class MainWindow : Window
         var key = ActiveSchoolId + "|" + xd;
         if (!_subjCache.TryGetValue(key, out var ks))
         {
-            try { ks = await new PlatformClient(Http, _settings).DictSubjectAsync(ActiveSchoolId, xd); }
-            catch { ks = new(); }               // 取不到也别停下：仍可只填课名，教材版本/课文留空
-            _subjCache[key] = ks;
+            try { ks = await new PlatformClient(Http, _settings).DictSubjectAsync(ActiveSchoolId, xd); _subjCache[key] = ks; }
+            catch { ks = new(); }               // 取不到也别停下：仍可只填课名，教材版本/课文留空（出错不缓存，下次重试）
         }
         // 本人负责的学科排前面，其余随后
         FillCombo(CmbCKm, _cKm, ks.Where(k => k.Mine == 1).Concat(ks.Where(k => k.Mine != 1)).ToList(), "不选", keepKm);
@@ -966,7 +969,7 @@ public partial class MainWindow : Window
             Stage = ComboText(CmbCXd), Subject = ComboText(CmbCKm), Grade = ComboText(CmbCGrade),
             TeacherUserID = teacher?.Id ?? _settings.PlatformUserID,
             TeacherName = teacher == null ? _settings.UserXM : teacher.Name.Replace("（本人）", ""),
-            ClassDate = DpCDate.SelectedDate?.ToString("yyyy-MM-dd") ?? "",
+            ClassDate = DpCDate.SelectedDate?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) ?? "",
             ClassType = TxtCType.Text.Trim(),
             JcID = IdOfCombo(CmbCJc), BookID = IdOfCombo(CmbCBook), UnitID = IdOfCombo(CmbCUnit), SectionID = IdOfCombo(CmbCSec),
             UnitName = ((IdOfCombo(CmbCUnit) > 0 ? (CmbCUnit.SelectedItem as DictItem)?.Name : "") + " "
