@@ -34,7 +34,7 @@ public static class SpeechStub
         app.Map("/ws/v1", (HttpContext ctx) => TranscribeAsync(s, ctx));
     }
 
-    /// <summary>按阿里云 OpenAPI 规则重算签名（除 Signature 外的参数按字典序编码拼接），与请求的签名一致才发 Token。</summary>
+    /// <summary>按阿里云 OpenAPI 规则重算签名（除 Signature 外的参数按字典序编码拼接），与请求的签名一致、Timestamp 在 15 分钟内才发 Token。</summary>
     private static IResult CreateToken(StubState s, IQueryCollection q)
     {
         string? secret = s.SecretOf(q["AccessKeyId"].ToString());
