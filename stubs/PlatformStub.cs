@@ -9,7 +9,7 @@ namespace VideoToText.Stubs;
 
 /// <summary>
 /// 教学平台 dalnoTra 的替身：/ajax/UserFunc.ashx（loginForWin32）与 /ajax/AiResearchFunc.ashx（按 func 分派）。
-/// 照 src/Services/PlatformClient.cs 发送与读取的字段实现，数据在 StubState 里真实增改。
+/// 照 src/VideoToText/Services/PlatformClient.cs 发送与读取的字段实现，数据在 StubState 里真实增改。
 /// </summary>
 public static class PlatformStub
 {
