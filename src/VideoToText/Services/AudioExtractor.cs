@@ -67,7 +67,7 @@ public static class AudioExtractor
         try
         {
             using MediaFoundationReader reader = new MediaFoundationReader(input);
-            WaveFormat fmt = new WaveFormat(16000, 16, 1);
+            WaveFormat fmt = new WaveFormat(WavUtil.SampleRate, 16, 1);
             using MediaFoundationResampler resampler = new MediaFoundationResampler(reader, fmt) { ResamplerQuality = 60 };
             using WaveFileWriter writer = new WaveFileWriter(outWav, fmt);
 

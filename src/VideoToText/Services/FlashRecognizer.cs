@@ -79,7 +79,7 @@ public static class FlashRecognizer
                 }
             }
 
-            long offsetMs = off / 32; // 16k mono 16bit: 32 字节 = 1ms
+            long offsetMs = off / WavUtil.BytesPerMs;
             List<SentenceItem> clips = await PostAsync(http, token, appkey, wav, ct);
             foreach (SentenceItem s in clips)
             {

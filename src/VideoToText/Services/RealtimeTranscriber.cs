@@ -49,7 +49,7 @@ public sealed class RealtimeTranscriber
             await SendJsonAsync(ws, BuildCommand(appkey, taskId, "StartTranscription", new Dictionary<string, object?>
             {
                 ["format"] = "pcm",
-                ["sample_rate"] = 16000,
+                ["sample_rate"] = WavUtil.SampleRate,
                 ["enable_intermediate_result"] = false,
                 ["enable_punctuation_prediction"] = true,
                 ["enable_inverse_text_normalization"] = true
