@@ -30,7 +30,7 @@ public class PlatformClient
         (_s.PlatformBaseUrl ?? "").TrimEnd('/') + "/ajax/AiResearchFunc.ashx";
 
     /// <summary>
-    /// ① 登录：POST {站点}/ajax/UserFunc.ashx，func=loginForWin32&userName&userPWD
+    /// 登录：POST {站点}/ajax/UserFunc.ashx，func=loginForWin32&userName&userPWD
     /// 命中 userName+userPWD 返回 msg="suc" 与 userID/schoolID/userXM/school/schoolCount；否则 msg="err"。
     /// 注意该接口返回的是 msg（非 result）。
     /// </summary>
@@ -92,7 +92,7 @@ public class PlatformClient
         }
     }
 
-    /// <summary>① 同步某用户可见学校列表（SchoolList）。</summary>
+    /// <summary>同步某用户可见学校列表（SchoolList）。</summary>
     public async Task<List<SchoolItem>> SchoolListAsync(CancellationToken ct = default)
     {
         var d = new Dictionary<string, string>
@@ -115,7 +115,7 @@ public class PlatformClient
         return list;
     }
 
-    /// <summary>② 同步某学校的课例列表（CorpusList）。关联学校默认取当前选中学校。</summary>
+    /// <summary>同步某学校的课例列表（CorpusList）。关联学校默认取当前选中学校。</summary>
     public async Task<List<CorpusItem>> CorpusListAsync(string schoolId, CancellationToken ct = default)
     {
         var d = new Dictionary<string, string>
@@ -146,7 +146,7 @@ public class PlatformClient
         return list;
     }
 
-    /// <summary>④ 获取阿里云一句话识别临时 Token（AsrToken；服务端用凭据換取，凭据不落客户端）。</summary>
+    /// <summary>获取阿里云一句话识别临时 Token（AsrToken；服务端用凭据換取，凭据不落客户端）。</summary>
     public async Task<(string appKey, string token, long expireTime)> GetAsrTokenAsync(CancellationToken ct)
     {
         var d = new Dictionary<string, string>
@@ -197,7 +197,7 @@ public class PlatformClient
         await PostAsync(d, ct);
     }
 
-    /// <summary>③ 课例字典数据（学段/年级/教师）。</summary>
+    /// <summary>课例字典数据（学段/年级/教师）。</summary>
     public async Task<DictBaseData> DictBaseAsync(string schoolId, CancellationToken ct = default)
     {
         var d = new Dictionary<string, string>
