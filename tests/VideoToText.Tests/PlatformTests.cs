@@ -119,5 +119,8 @@ public class PlatformTests
         Assert.Equal("stubAppKey01", appKey);
         Assert.NotEmpty(token);
         Assert.True(expire > DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+
+        // 用户停止时取消：报取消，不报连接失败
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => api.GetAsrTokenAsync(new CancellationToken(true)));
     }
 }

@@ -56,7 +56,7 @@ public class PlatformClient
         {
             resp = await _http.SendAsync(req, HttpCompletionOption.ResponseContentRead, ct);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!ct.IsCancellationRequested)   // 调用方取消：原样抛出，不当作连接失败
         {
             throw new InvalidOperationException(
                 $"无法连接平台：{loginUrl}\n请确认站点地址正确、网络可达。\n{ex.Message}", ex);
@@ -403,7 +403,7 @@ public class PlatformClient
         {
             resp = await _http.SendAsync(req, HttpCompletionOption.ResponseContentRead, ct);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!ct.IsCancellationRequested)   // 调用方取消：原样抛出，不当作连接失败
         {
             throw new InvalidOperationException(
                 $"无法连接平台接口：{Endpoint}\n请确认站点地址正确、服务已启动。\n{ex.Message}", ex);
