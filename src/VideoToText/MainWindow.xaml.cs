@@ -490,12 +490,14 @@ public partial class MainWindow : Window
             }
 
             item.Finalized = true;
-            item.TxtPath = SaveTxt(item);
+            string? saveErr = null;   // 源文件夹不可写时转录仍算完成，文本可用「另存为…」保存
+            try { item.TxtPath = SaveTxt(item); } catch (Exception ex) { saveErr = ex.Message; }
             item.Done = true;
             item.Error = null;
             item.Status = "✓ 分析完成";
             if (LstFiles.SelectedItem == item) RenderResult(item);
-            SetStatus(item.FileName + "：AI 分析完成，文本已保存到 " + item.TxtPath);
+            SetStatus(item.FileName + (saveErr == null ? "：AI 分析完成，文本已保存到 " + item.TxtPath
+                : "：AI 分析完成，但文本未能自动保存（" + FirstLine(saveErr) + "），请用「另存为…」保存。"));
             return true;
         }
         catch (OperationCanceledException)
