@@ -50,7 +50,7 @@ public partial class MainWindow : Window
     private readonly ObservableCollection<DictItem> _cXd = new(), _cKm = new(), _cGrade = new(),
         _cTeacher = new(), _cJc = new(), _cBook = new(), _cUnit = new(), _cSec = new();
     private bool _createBusy;
-    private int _seqJc, _seqBook, _seqUnit, _seqSec;   // 异步加载的代次（防连点时旧请求回写覆盖新选择）
+    private int _seqKm, _seqJc, _seqBook, _seqUnit, _seqSec;   // 异步加载的代次（防连点时旧请求回写覆盖新选择）
     private int _filling;                      // FillCombo 进行中：其间的选择变更不触发级联加载
     private static readonly DictItem NoneItem = new() { Id = "0", Name = "不选" };
 
@@ -816,10 +816,12 @@ public partial class MainWindow : Window
         // 学科：按 学校|学段 缓存
         var keepKm = (CmbCKm.SelectedItem as DictItem)?.Id;
         var key = ActiveSchoolId + "|" + xd;
+        var seq = ++_seqKm;                 // 防连点：只有最后一次学段选择的学科结果有效
         if (!_subjCache.TryGetValue(key, out var ks))
         {
             try { ks = await new PlatformClient(Http, _settings).DictSubjectAsync(ActiveSchoolId, xd); _subjCache[key] = ks; }
             catch { ks = new(); }               // 取不到也别停下：仍可只填课名，教材版本/课文留空（出错不缓存，下次重试）
+            if (seq != _seqKm) return;      // 用户已经换了学段：丢弃旧结果
         }
         // 本人负责的学科排前面，其余随后
         FillCombo(CmbCKm, _cKm, ks.Where(k => k.Mine == 1).Concat(ks.Where(k => k.Mine != 1)).ToList(), "不选", keepKm);
